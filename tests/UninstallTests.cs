@@ -110,7 +110,7 @@ namespace OfficeAIWordSetup.Tests
                 new RegistrationUninstall.EnvironmentState { Elevated = true }, word, excel), store);
 
             Assert.Equal(expected.OrderBy(k => k.Key), store.Keys.OrderBy(k => k.Key));
-            Assert.Empty(Directory.GetFileSystemEntries(app).Where(d => d.Contains("uninstall-registration")));
+            Assert.DoesNotContain(Directory.GetFileSystemEntries(app), d => d.Contains("uninstall-registration"));
             Directory.Delete(app, true);
         }
 

@@ -54,11 +54,29 @@ namespace OfficeAIWordSetup.Tests
             }
         }
 
+        [Fact]
+        public void WordRunningAsAdministratorGetsBothClsidsMachineWide()
+        {
+            using (Sandbox box = new Sandbox())
+            {
+                box.Import(@"[HKEY_CURRENT_USER\Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers]",
+                    "\"" + Path.Combine(box.Office, "WINWORD.EXE") + "\"=\"~ RUNASADMIN\"");
+                Assert.Equal(0, box.Exe("install", "--source", box.Payload, "--app", box.App));
+                string codeBase = new Uri(Path.Combine(box.App, "office-plugin", "HyWordAI.dll")).AbsoluteUri;
+                foreach (string clsid in Clsids)
+                {
+                    Assert.Contains("\"CodeBase\"=\"" + codeBase + "\"", box.Export(clsid.Replace("HKEY_CURRENT_USER", "HKEY_LOCAL_MACHINE")));
+                }
+            }
+        }
+
         [Theory]
         [InlineData("not-detected", 2, "status=skipped reason=Microsoft Word was not detected")]
         [InlineData("no-runtime", 3, "status=failed reason=CEF_RUNTIME_MISSING: x64 runtime file is missing: cef/x64/icudtl.dat")]
         [InlineData("no-payload-file", 1, "status=failed reason=Word add-in payload is incomplete: HyExcelAI.dll")]
         [InlineData("no-source", 1, "status=failed reason=missing --source")]
+        [InlineData("word-running", 1, "status=failed reason=Close Microsoft Word before installing or uninstalling the Word add-in")]
+        [InlineData("corrupt-backup", 1, "status=failed reason=Invalid Word registry backup")]
         [InlineData("repair-not-installed", 1, "status=failed reason=Word add-in is not installed; nothing to repair")]
         public void InstallRefusalsCopyAndRegisterNothing(string refusal, int exitCode, string answer)
         {
@@ -81,6 +99,15 @@ namespace OfficeAIWordSetup.Tests
                 {
                     args = new[] { "install", "--app", box.App };
                 }
+                if (refusal == "word-running")
+                {
+                    box.StartHost("WINWORD");
+                }
+                if (refusal == "corrupt-backup")
+                {
+                    Directory.CreateDirectory(Path.Combine(box.App, "word-registration"));
+                    File.WriteAllText(Path.Combine(box.App, "word-registration", "original.json"), "{\"schema\":2,\"host\":\"excel\",\"entries\":[]}");
+                }
                 if (refusal == "repair-not-installed")
                 {
                     args = new[] { "repair", "--app", box.App };
@@ -89,7 +116,7 @@ namespace OfficeAIWordSetup.Tests
                 Assert.Equal(exitCode, box.Exe(args));
                 Assert.Contains(answer, box.Output);
                 Assert.Equal(registry, box.Registry());
-                Assert.Empty(Directory.GetFileSystemEntries(box.App));
+                Assert.False(Directory.Exists(Path.Combine(box.App, "office-plugin")));
             }
         }
     }
