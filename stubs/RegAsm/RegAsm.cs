@@ -15,9 +15,9 @@ internal static class RegAsm
     {
         string regFile = args.Where(a => a.StartsWith("/regfile:", StringComparison.OrdinalIgnoreCase))
             .Select(a => a.Substring("/regfile:".Length)).FirstOrDefault();
-        // The assembly comes last; it is not told apart by a leading '/', which begins any path here.
-        string path = args.LastOrDefault();
-        if (regFile == null || path == regFile || !args.Contains("/codebase"))
+        // The assembly is the argument that is no option; a leading '/' begins any path here.
+        string path = args.LastOrDefault(a => a != "/nologo" && a != "/codebase" && !a.StartsWith("/regfile:", StringComparison.OrdinalIgnoreCase));
+        if (regFile == null || path == null || !args.Contains("/codebase"))
         {
             Console.Error.WriteLine("RegAsm : error RA0000 : usage: RegAsm /nologo /codebase /regfile:FILE ASSEMBLY");
             return 100;
