@@ -242,10 +242,10 @@ namespace OfficeAIWordSetup
                         ProgressLine.Add(all, "evt_resume",
                             evtResume.ToString(CultureInfo.InvariantCulture));
                 }
-                var sb = string.Concat(all.Select(f => f.Key + "=" + f.Value + "\r\n"));
+                var text = string.Concat(all.Select(f => f.Key + "=" + f.Value + "\r\n"));
                 var hook = FileWritten;
-                if (hook != null) hook(sb);
-                File.WriteAllText(tmp, sb, Encoding.ASCII);
+                if (hook != null) hook(text);
+                File.WriteAllText(tmp, text, Encoding.ASCII);
                 for (int attempt = 1; ; attempt++)
                 {
                     try

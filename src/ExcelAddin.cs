@@ -293,11 +293,11 @@ namespace OfficeAIWordSetup
 
         private static void AssertExcelRegistrationSnapshot(List<WordAddin.RegistryEntry> entries)
         {
-            int certainCount = ExcelRegistryEntries.Length;
+            int expectedCount = ExcelRegistryEntries.Length;
             // Exactly one entry per key and view pair is allowed, four in all. Duplicates or
             // missing entries fail even when each entry on its own is valid.
             var keys = entries.Select(e => e.Key + "|" + e.View).Distinct(StringComparer.Ordinal).ToList();
-            if (entries.Count != certainCount || keys.Count != certainCount)
+            if (entries.Count != expectedCount || keys.Count != expectedCount)
             {
                 throw new InvalidOperationException("Invalid Excel registry backup");
             }

@@ -460,9 +460,9 @@ namespace OfficeAIWordSetup
 
         private static void AssertWordRegistrationSnapshot(List<RegistryEntry> entries)
         {
-            int certainCount = WordRegistryEntries.Length;
+            int expectedCount = WordRegistryEntries.Length;
             var keys = entries.Select(e => e.Key + "|" + e.View).Distinct(StringComparer.Ordinal).ToList();
-            if (entries.Count != certainCount || keys.Count != certainCount)
+            if (entries.Count != expectedCount || keys.Count != expectedCount)
             {
                 throw new InvalidOperationException("Invalid Word registry backup");
             }
