@@ -356,10 +356,9 @@ namespace OfficeAIWordSetup
         private List<string> AssertWordPayload(string folder, string architecture)
         {
             Dictionary<string, object> contract = Json.Parse(File.ReadAllText(contractFile)) as Dictionary<string, object>;
-            object cef = null;
             IList files = contract == null ? null : Json.List(contract, "files");
-            IList runtime = contract != null && contract.TryGetValue("cefRuntime", out cef) && cef is Dictionary<string, object>
-                ? Json.List((Dictionary<string, object>)cef, architecture) : null;
+            IList runtime = contract != null && contract.TryGetValue("cefRuntime", out object cef) && cef is Dictionary<string, object> runtimes
+                ? Json.List(runtimes, architecture) : null;
             if (files == null || runtime == null)
             {
                 throw new InvalidOperationException("Invalid Word payload contract: " + contractFile);
