@@ -372,13 +372,13 @@ namespace OfficeAIWordSetup
                 using (RegistryKey root = RegistryKey.OpenBaseKey(
                     RegistryHive.CurrentUser,
                     WordAddin.GetWordRegistryView(view)))
-                using (RegistryKey clsid = root.OpenSubKey(@"Software\Classes\CLSID\" + ExcelClsid + @"\InprocServer32"))
+                using (RegistryKey inproc = root.OpenSubKey(@"Software\Classes\CLSID\" + ExcelClsid + @"\InprocServer32"))
                 {
-                    if (clsid == null)
+                    if (inproc == null)
                     {
                         return false;
                     }
-                    string codeBase = clsid.GetValue("CodeBase") as string;
+                    string codeBase = inproc.GetValue("CodeBase") as string;
                     if (string.IsNullOrEmpty(codeBase))
                     {
                         return false;
@@ -388,9 +388,9 @@ namespace OfficeAIWordSetup
                     {
                         return false;
                     }
-                    foreach (string subName in clsid.GetSubKeyNames())
+                    foreach (string subName in inproc.GetSubKeyNames())
                     {
-                        using (RegistryKey sub = clsid.OpenSubKey(subName))
+                        using (RegistryKey sub = inproc.OpenSubKey(subName))
                         {
                             string subCode = sub == null ? null : sub.GetValue("CodeBase") as string;
                             if (!string.IsNullOrEmpty(subCode)
